@@ -82,10 +82,10 @@ namespace DRAVILIN.WebService.Tests
             AssertRefused("HDR010", _service.Example("discovery-request.xml", 0));
             Assert.Equal(DBNull.Value, _service.Stored("c.approved", id));
 
-            _service.Execute("UPDATE new_authorizations SET motivation_id = -1 WHERE id = (SELECT new_auth_id FROM auth_messages WHERE id = @p0)", id);
+            _service.RemoveMotivation(id);
             AssertRefused("OP01", valid);
 
-            _service.Execute("UPDATE auth_messages SET new_auth_id = -1 WHERE id = @p0", id);
+            _service.RemoveNewAuthorization(id);
             AssertRefused("MAIN03", valid);
         }
 

@@ -98,10 +98,10 @@ namespace DRAVILIN.WebService.Tests
             AssertRefused("Error Code: HDR010 MessageId invalid, no match found", _service.Example("medscheme-request.xml", 0).Replace("DRAVILIN-0", "DRAVILIN-99999999999"));
             Assert.Equal(DBNull.Value, _service.Stored("c.approved", id));
 
-            _service.Execute("UPDATE new_authorizations SET motivation_id = -1 WHERE id = (SELECT new_auth_id FROM auth_messages WHERE id = @p0)", id);
+            _service.RemoveMotivation(id);
             AssertRefused("DRAVILIN removed this authorization request from the system.", valid);
 
-            _service.Execute("UPDATE auth_messages SET new_auth_id = -1 WHERE id = @p0", id);
+            _service.RemoveNewAuthorization(id);
             AssertRefused("Error Code: HDR010 An internal processing failure occured", valid);
         }
 

@@ -95,6 +95,22 @@ namespace DRAVILIN.WebService.Tests
                 "LEFT JOIN system_messages s ON s.username = a.create_user AND s.message_type = 2 AND s.reference = n.motivation_id::text WHERE a.id = @p0", messageId);
         }
 
+        /// <summary>
+        /// Leaves the message's authorisation naming a motivation that is no longer in the system
+        /// </summary>
+        public void RemoveMotivation(int messageId)
+        {
+            Execute("UPDATE new_authorizations SET motivation_id = -1 WHERE id = (SELECT new_auth_id FROM auth_messages WHERE id = @p0)", messageId);
+        }
+
+        /// <summary>
+        /// Leaves the message naming an authorisation that is not in the system
+        /// </summary>
+        public void RemoveNewAuthorization(int messageId)
+        {
+            Execute("UPDATE auth_messages SET new_auth_id = -1 WHERE id = @p0", messageId);
+        }
+
         public object Execute(string sql, params object[] values)
         {
             using (NpgsqlConnection connection = new NpgsqlConnection(_connectionString))
