@@ -6,7 +6,7 @@ namespace DRAVILIN.Security
     public class AuthMessages
     {
         /// <returns>The authorisation message, or null when there is none with this id</returns>
-        public AuthMessagesDTO GeAuthorizationMessage(int id)
+        public AuthMessagesDTO GetAuthorizationMessage(int id)
         {
             return Database.Query("SELECT new_auth_id, create_user, last_changed_user FROM auth_messages WHERE id = @p0",
                 r => new AuthMessagesDTO { NewAuthId = r.GetInt32(0), CreateUser = r[1] as string, LastChangedUser = r[2] as string }, id).FirstOrDefault();

@@ -36,7 +36,7 @@ namespace DRAVILIN.WebService
         private List<SettingsDTO> _settings;
         private MotivationsDTO _motivation;
 
-        private string _interanlFailureMessage = "An internal processing failure occured and we could not process this response. Check audit log, with reference #";
+        private string _internalFailureMessage = "An internal processing failure occured and we could not process this response. Check audit log, with reference #";
         private RadiotherapyTreatmentDTO _rtDTO = new RadiotherapyTreatmentDTO();
         private ChemoPartTreatmentDTO _ctDTO = new ChemoPartTreatmentDTO();
         private ResponseMessage _response = new ResponseMessage();
@@ -374,7 +374,7 @@ namespace DRAVILIN.WebService
 
             /* Get the original auth (message) from the database via this number */
 
-            _messageDTO = _authMessages.GeAuthorizationMessage(_messageId);
+            _messageDTO = _authMessages.GetAuthorizationMessage(_messageId);
 
             if (_messageDTO == null)
                 return BuildErrorMessage(string.Format("MessageId could not be matched to our database. Id provided ({0})", _messageId), "HDR010");
@@ -393,7 +393,7 @@ namespace DRAVILIN.WebService
                 /* Last write of log to db */
                 int errorLogId = _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, msg, true));
 
-                return BuildErrorMessage(string.Format("{0} {1}", _interanlFailureMessage, errorLogId), "HDR010");
+                return BuildErrorMessage(string.Format("{0} {1}", _internalFailureMessage, errorLogId), "HDR010");
             }
 
             return true;
@@ -428,7 +428,7 @@ namespace DRAVILIN.WebService
                         /* Last write of log to db */
                         int errorLogId = _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, msg, true));
 
-                        return BuildErrorMessage(string.Format("{0} {1}", _interanlFailureMessage, errorLogId), "HDR010");
+                        return BuildErrorMessage(string.Format("{0} {1}", _internalFailureMessage, errorLogId), "HDR010");
                     }
 
                     _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "NAI chemotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
@@ -445,7 +445,7 @@ namespace DRAVILIN.WebService
                     // Last write of log to db 
                     int errorLogId = _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, msg, true));
 
-                    return BuildErrorMessage(string.Format("{0} {1}", _interanlFailureMessage, errorLogId), "HDR010");
+                    return BuildErrorMessage(string.Format("{0} {1}", _internalFailureMessage, errorLogId), "HDR010");
                 }
             }
 
@@ -462,7 +462,7 @@ namespace DRAVILIN.WebService
                         /* Last write of log to db */
                         int errorLogId = _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, msg, true));
 
-                        return BuildErrorMessage(string.Format("{0} {1}", _interanlFailureMessage, errorLogId), "HDR010");
+                        return BuildErrorMessage(string.Format("{0} {1}", _internalFailureMessage, errorLogId), "HDR010");
                     }
 
                     _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "NAI radiotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
@@ -479,7 +479,7 @@ namespace DRAVILIN.WebService
                     // Last write of log to db 
                     int errorLogId = _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, msg, true));
 
-                    return BuildErrorMessage(string.Format("{0} {1}", _interanlFailureMessage, errorLogId), "HDR010");
+                    return BuildErrorMessage(string.Format("{0} {1}", _internalFailureMessage, errorLogId), "HDR010");
                 }
             }
 

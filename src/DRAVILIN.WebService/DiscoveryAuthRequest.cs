@@ -38,7 +38,7 @@ namespace DRAVILIN.WebService
         private DTO.AuthMessagesDTO _messageDTO = null;
         private DTO.NewAuthorizationsDTO _newAuthDTO = null;
 
-        private string _interanlFailureMessage = "An internal processing failure occured and we could not process this response. Check audit log, with reference #";
+        private string _internalFailureMessage = "An internal processing failure occured and we could not process this response. Check audit log, with reference #";
 
         private string _discoveryServiceUsername = "";
         private string _discoveryServicePassword = "";
@@ -416,7 +416,7 @@ namespace DRAVILIN.WebService
 
             // Check that the message id exists (this must be logged)
             _messageId = Convert.ToInt32(messageIdTrim);
-            _messageDTO = _authMessages.GeAuthorizationMessage(_messageId);
+            _messageDTO = _authMessages.GetAuthorizationMessage(_messageId);
 
             if (_messageDTO == null) return BuildErrorMessage($"PartnerReferenceNumber could not be matched to our database. Id provided ({_messageId})", "MAIN03");
 
@@ -426,8 +426,8 @@ namespace DRAVILIN.WebService
             {
                 string error = $"NAI Discovery scheme Endpoint Authorization Request. Validate MessageID. New Authorization Data for ID {_messageDTO.NewAuthId} not found! Service will not process this.";
                 _auditTrail.CreateMessageLogs(error);
-                var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, error, true));
-                return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "MAIN03");
+                var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, error, true));
+                return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "MAIN03");
             }
 
             return true;
@@ -442,7 +442,7 @@ namespace DRAVILIN.WebService
 
             // Check that the message id exists (this must be logged)
             _messageId = Convert.ToInt32(messageIdTrim);
-            _messageDTO = _authMessages.GeAuthorizationMessage(_messageId);
+            _messageDTO = _authMessages.GetAuthorizationMessage(_messageId);
             if (_messageDTO == null) return BuildErrorMessage($"MessageId could not be matched to our database. Id provided ({_messageId})", "MAIN03");
 
             // Check that the AUTH ID is in the system (else someone is playing dirty pool)
@@ -451,8 +451,8 @@ namespace DRAVILIN.WebService
             {
                 string error = $"NAI Discovery scheme Endpoint Authorization Request. Validate MessageID. New Authorization Data for ID {_messageDTO.NewAuthId} not found! Service will not process this.";
                 _auditTrail.CreateMessageLogs(error);
-                var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, error, true));
-                return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "MAIN03");
+                var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, error, true));
+                return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "MAIN03");
             }
 
             return true;
@@ -483,8 +483,8 @@ namespace DRAVILIN.WebService
                         string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Chemotherapy Part update (Managed). Could not update motivation id {_newAuthDTO.MotivationId}, chemoPart ID {_newAuthDTO.ChemoPartId}! Critical Failure. Data written to B2B audit log.");
                         //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                         _auditTrail.CreateMessageLogs(message + inboundJson);
-                        var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
-                        return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "HDR010");
+                        var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
+                        return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                     }
                     _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, $"NAI chemotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
                 }
@@ -495,8 +495,8 @@ namespace DRAVILIN.WebService
 
                     //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                     _auditTrail.CreateMessageLogs(message);
-                    var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
-                    return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "HDR010");
+                    var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
+                    return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                 }
             }
 
@@ -509,8 +509,8 @@ namespace DRAVILIN.WebService
                         string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Radiotherapy update. Could not update radiotherapy motivation id {_newAuthDTO.MotivationId}! Critical Failure. Data written to event log.");
                         //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                         _auditTrail.CreateMessageLogs(message);
-                        var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
-                        return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "HDR010");
+                        var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
+                        return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                     }
                     _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, $"NAI radiotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
                 }
@@ -521,8 +521,8 @@ namespace DRAVILIN.WebService
 
                     //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                     _auditTrail.CreateMessageLogs(message);
-                    var activeId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
-                    return BuildErrorMessage($"{_interanlFailureMessage} {activeId}", "HDR010");
+                    var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
+                    return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                 }
             }
 
@@ -532,15 +532,15 @@ namespace DRAVILIN.WebService
 
         private bool UpdateChemotherapy(DTO.NAI.TreatmentPlanOutcomeResponse data)
         {
-            var doWork = new MotivationTreatment();
-            if (doWork.UpdateChemotherapyTreatmentDiscovery(data, _response, _messageLogs, _auditTrail, _newAuthDTO) == false) return false;
+            var motivationTreatment = new MotivationTreatment();
+            if (motivationTreatment.UpdateChemotherapyTreatmentDiscovery(data, _response, _messageLogs, _auditTrail, _newAuthDTO) == false) return false;
             return true;
         }
 
         private bool UpdateRadiotherapy(DTO.NAI.TreatmentPlanOutcomeResponse data)
         {
-            var doWork = new MotivationTreatment();
-            if (doWork.UpdateRadiotherapyTreatmentDiscovery(data, _response, _messageLogs, _auditTrail, _newAuthDTO) == false) return false;
+            var motivationTreatment = new MotivationTreatment();
+            if (motivationTreatment.UpdateRadiotherapyTreatmentDiscovery(data, _response, _messageLogs, _auditTrail, _newAuthDTO) == false) return false;
             return true;
         }
 
@@ -559,12 +559,12 @@ namespace DRAVILIN.WebService
 
             //Add to internal system notification list
             _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Logging the status in the system message log for the submitter."), true));
-            var sms = new SystemMessgesBO(_debug);
-            var all = sms.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
-            string messageLment = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
-            all.Description = messageLment;
-            all.MessageRead = false;
-            sms.UpdateSystemMessage(all);
+            var systemMesBO = new SystemMessgesBO(_debug);
+            var systemMesDTO = systemMesBO.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
+            string systemMsg = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
+            systemMesDTO.Description = systemMsg;
+            systemMesDTO.MessageRead = false;
+            systemMesBO.UpdateSystemMessage(systemMesDTO);
 
             return true;
         }
@@ -605,12 +605,12 @@ namespace DRAVILIN.WebService
 
             //Add to internal system notification list
             _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Logging the status in the system message log for the submitter."), true));
-            var sms = new SystemMessgesBO(_debug);
-            var all = sms.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
-            string messageLment = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
-            all.Description = messageLment;
-            all.MessageRead = false;
-            sms.UpdateSystemMessage(all);
+            var systemMesBO = new SystemMessgesBO(_debug);
+            var systemMesDTO = systemMesBO.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
+            string systemMsg = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
+            systemMesDTO.Description = systemMsg;
+            systemMesDTO.MessageRead = false;
+            systemMesBO.UpdateSystemMessage(systemMesDTO);
 
             return true;
         }
