@@ -58,8 +58,6 @@ namespace DRAVILIN.WebService
 
         public ResponseMessage RequestAuthorization(AuthorisationRequest authorisationRequest)
         {
-            string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-
             HttpContext httpContext = HttpContext.Current;
 
             if (!PreInitializeEndpoint(authorisationRequest))
@@ -512,7 +510,7 @@ namespace DRAVILIN.WebService
         {
             _auditTrail.CreateMessageLogs("NAI Medscheme - Sedding email to practice.");
 
-            bool approved = data.EventInformation.Status == ParStatusEnum.Approved ? true : false;
+            bool approved = data.EventInformation.Status == ParStatusEnum.Approved;
             string notificationStatus = string.Format("approved");
             if (!approved)
                 notificationStatus = string.Format("declined");

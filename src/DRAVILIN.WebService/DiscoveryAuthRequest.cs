@@ -331,7 +331,7 @@ namespace DRAVILIN.WebService
             //Valid Event Information
             if (data.EventInformation == null) return BuildErrorMessage("Event Information required", "MAIN04");
 
-            if ((DTO.NAI.enumerators.ParStatusEnum)data.EventInformation.Status == DTO.NAI.enumerators.ParStatusEnum.Declined)
+            if (data.EventInformation.Status == DTO.NAI.enumerators.ParStatusEnum.Declined)
             {
                 if (string.IsNullOrEmpty(data.EventInformation.StatusReason)) return BuildErrorMessage("Status reason required for declined status", "EVE003");
 
@@ -356,7 +356,7 @@ namespace DRAVILIN.WebService
             {
                 if (string.IsNullOrEmpty(code.Code)) return BuildErrorMessage("Code required", "ICD001");
 
-                if ((DTO.NAI.enumerators.StatusEnum)code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
+                if (code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
                 {
                     if (string.IsNullOrEmpty(code.StatusReason)) return BuildErrorMessage("Status reason required for declined status", "ICD004");
 
@@ -370,7 +370,7 @@ namespace DRAVILIN.WebService
                 {
                     if (string.IsNullOrEmpty(code.Code)) return BuildErrorMessage("Tariff code required", "TAR001");
 
-                    if ((DTO.NAI.enumerators.StatusEnum)code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
+                    if (code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
                     {
                         if (string.IsNullOrEmpty(code.StatusReason)) return BuildErrorMessage("Status reason required for declined status", "TAR005");
 
@@ -390,7 +390,7 @@ namespace DRAVILIN.WebService
                 {
                     if (string.IsNullOrEmpty(code.Code)) return BuildErrorMessage("Nappi code required", "NAP001");
 
-                    if ((DTO.NAI.enumerators.StatusEnum)code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
+                    if (code.Status == DTO.NAI.enumerators.StatusEnum.Declined)
                     {
                         if (string.IsNullOrEmpty(code.StatusReason)) return BuildErrorMessage("Status reason required for declined status", "NAP004");
 
@@ -548,7 +548,7 @@ namespace DRAVILIN.WebService
         {
             _auditTrail.CreateMessageLogs("NAI Discovery Scheme - Sedding email to practice.");
 
-            bool statusIsApproved = data.Status.StatusCode.Equals(0) ? true : false;
+            bool statusIsApproved = data.Status.StatusCode.Equals(0);
             string outcome = string.Format($"approved");
             if (!statusIsApproved) outcome = string.Format($"declined");
 
@@ -574,7 +574,7 @@ namespace DRAVILIN.WebService
             //Send email to practice if required to notify them of approval/decline or more info
             _auditTrail.CreateMessageLogs("NAI Discovery Scheme - Sedding email to practice.");
 
-            bool statusIsApproved = data.EventInformation.Status == DTO.NAI.enumerators.ParStatusEnum.Approved ? true : false;
+            bool statusIsApproved = data.EventInformation.Status == DTO.NAI.enumerators.ParStatusEnum.Approved;
             string outcome = string.Format($"approved");
             if (!statusIsApproved) outcome = string.Format($"declined");
 
@@ -586,13 +586,13 @@ namespace DRAVILIN.WebService
             {
                 globalStuff.SendEMail(_motivation.PracticeEmail, _motivation.PracticeSMTPHost, _motivation.PracticeSMTPPort, _motivation.PracticeSMTPUsername, _motivation.PracticeSMTPPassword,
                               new List<string>() { _motivation.PracticeEmail },
-                              subject, message, (List<Attachment>)null, (List<string>)null);
+                              subject, message, null, null);
             }
             else
             {
                 globalStuff.SendEMail(_motivation.PracticeEmail, _smtpHost, _smtpPort, _smtpUsername, _smtpPassword,
                                 new List<string>() { _motivation.PracticeEmail },
-                                subject, message, (List<Attachment>)null, (List<string>)null);
+                                subject, message, null, null);
             }
 
             _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Practice was notified via email of NAI " + outcome + " status."), true));
@@ -760,13 +760,13 @@ namespace DRAVILIN.WebService
                 else
                 {
                     // Invalid username or password.
-                    HttpContext.Current.Response.StatusCode = 401;
+                    HttpContext.Current.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
                 }
             }
             catch (FormatException)
             {
                 // Credentials were not formatted correctly.
-                HttpContext.Current.Response.StatusCode = 401;
+                HttpContext.Current.Response.StatusCode = (int)HttpStatusCode.Unauthorized;
             }
             return false;
         }
