@@ -72,13 +72,13 @@ namespace DRAVILIN.WebService
             if (!ConfigureEndpoint(authorisationRequest))
                 return _response;
              
-            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, string.Format("The Medscheme NAI service endpoint received a request. The request initialized and passed validation, continuing."), true));
-            _auditTrail.CreateMessageLogs(string.Format(string.Format("Medscheme NAI Endpoint RequestAuthorization passed validation. Message id {0}.", _messageId)));
+            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "The Medscheme NAI service endpoint received a request. The request initialized and passed validation, continuing.", true));
+            _auditTrail.CreateMessageLogs(string.Format("Medscheme NAI Endpoint RequestAuthorization passed validation. Message id {0}.", _messageId));
   
             ProcessDataToSystem(authorisationRequest);
 
-            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, string.Format("The Medscheme NAI request processing is now complete. Response header returned to sender."), true));
-            _auditTrail.CreateMessageLogs(string.Format(string.Format("The Medscheme NAI Endpoint RequestAuthorization is now complete. Returning header data to sender. Message id {0}.", _messageId)));
+            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "The Medscheme NAI request processing is now complete. Response header returned to sender.", true));
+            _auditTrail.CreateMessageLogs(string.Format("The Medscheme NAI Endpoint RequestAuthorization is now complete. Returning header data to sender. Message id {0}.", _messageId));
 
             return _response;
         }
@@ -400,7 +400,7 @@ namespace DRAVILIN.WebService
         private bool BuildErrorMessage(string message, string errorCode)
         {
             string errorMessage = string.IsNullOrEmpty(errorCode) ? "" : string.Format("Error Code: {0} ", errorCode);
-            string msg = string.Format(errorMessage + message);
+            string msg = errorMessage + message;
 
             /* Write this to audit trail classic file */
             _auditTrail.CreateMessageLogs(msg);
@@ -511,22 +511,22 @@ namespace DRAVILIN.WebService
             _auditTrail.CreateMessageLogs("NAI Medscheme - Sedding email to practice.");
 
             bool approved = data.EventInformation.Status == ParStatusEnum.Approved;
-            string notificationStatus = string.Format("approved");
+            string notificationStatus = "approved";
             if (!approved)
-                notificationStatus = string.Format("declined");
+                notificationStatus = "declined";
 
             GlobalStuff gs = new GlobalStuff();
 
             string subject = string.Format("{0} responded with {1} status.", "B2B Scheme authorization", notificationStatus);
 
-            string message = string.Format(
+            string message =
                 "Response from B2B Authorization.<br/><br/>" +
                 "Your authorization for patient " + _motivation.PatientInitials + " " + _motivation.PatientSurname +
                 ", passport/id " + _motivation.PatientID +
                 ", submission with id " + _messageId +
                 " was returned with " + notificationStatus + " status.<br/>" +
                 "Full details may be found in the Authorization System.<br/><br/>" +
-                "DRAVILIN online system");
+                "DRAVILIN online system";
 
             string fromAddress = _systemUsers.GetUserEmail(_messageDTO.LastChangedUser);
 
@@ -539,18 +539,18 @@ namespace DRAVILIN.WebService
                 gs.SendEMail(fromAddress, _smtpHost, _smtpPort, _smtpUsername, _smtpPassword, new List<string>() { _motivation.PracticeEmail }, subject, message, null, null);
             }
 
-            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, string.Format("Practice was notified via email of NAI " + notificationStatus + " status." ), true));
-            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, string.Format("Updating the authorization number."), true));
+            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "Practice was notified via email of NAI " + notificationStatus + " status.", true));
+            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "Updating the authorization number.", true));
             
             _newAuthorizations.UpdateNewAuthorizationAuthorizationFromResponse(_messageDTO.NewAuthId, data.RoutingHeader.MedAidEventNo);
 
-            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, string.Format("Logging the status in the system message log for the submitter."), true));
+            _messageLogs.CreateMessageLogs(new MessageLogsDTO(_messageId, "Logging the status in the system message log for the submitter.", true));
 
             /* msg for user */
 
             SystemMessgesBO systemMesBO = new SystemMessgesBO(_debug);
             SystemMessageDTO systemMesDTO = systemMesBO.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
-            string systemMsg = string.Format("Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + notificationStatus + ".");
+            string systemMsg = "Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + notificationStatus + ".";
             systemMesDTO.Description = systemMsg;
             systemMesDTO.MessageRead = false;
             systemMesBO.UpdateSystemMessage(systemMesDTO);
@@ -629,9 +629,9 @@ namespace DRAVILIN.WebService
             We were unable to find a message ID in the xml. 
             The message ID is a required field and should never be missing */
 
-            _auditTrail.CreateMessageLogs(string.Format("No valid [MessageId] node found in xml. We cannot update message xml log.[" + inboundXml + "]"));
+            _auditTrail.CreateMessageLogs("No valid [MessageId] node found in xml. We cannot update message xml log.[" + inboundXml + "]");
 
-            return BuildErrorMessage(string.Format("MessageId invalid, no match found. Id provided (" + messageID + ")"), "HDR010");
+            return BuildErrorMessage("MessageId invalid, no match found. Id provided (" + messageID + ")", "HDR010");
         }
     }
 }

@@ -108,8 +108,8 @@ namespace DRAVILIN.WebService
             if (ConfigureEndpoint(actionTreatmentPlanOutcomeResponse) == false) return _response;
             #endregion
 
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"The Discovery scheme NAI service endpoint received a request. The request initialized and passed validation, continuing."), true));
-            _auditTrail.CreateMessageLogs(string.Format($"Discovery NAI Endpoint RequestAuthorization passed validation. Message id {_messageId}."));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "The Discovery scheme NAI service endpoint received a request. The request initialized and passed validation, continuing.", true));
+            _auditTrail.CreateMessageLogs($"Discovery NAI Endpoint RequestAuthorization passed validation. Message id {_messageId}.");
 
             #region Process Update from Discovery
             try
@@ -125,8 +125,8 @@ namespace DRAVILIN.WebService
 
 
             // Mark request as finalized
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"The Discovery scheme NAI request processing is now complete. Response header returned to sender."), true));
-            _auditTrail.CreateMessageLogs(string.Format($"The Discovery scheme NAI Endpoint RequestAuthorization is now complete. Returning header data to sender. Message id {_messageId}."));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "The Discovery scheme NAI request processing is now complete. Response header returned to sender.", true));
+            _auditTrail.CreateMessageLogs($"The Discovery scheme NAI Endpoint RequestAuthorization is now complete. Returning header data to sender. Message id {_messageId}.");
             #endregion
 
             return _response;
@@ -193,7 +193,7 @@ namespace DRAVILIN.WebService
             #region Validation for required data
             if (ValidDataSubmitted(data) == false)
             {
-                _auditTrail.CreateMessageLogs(string.Format($@"NAI Discovery scheme endpoint initializing not possible because submitted data not complete."));
+                _auditTrail.CreateMessageLogs("NAI Discovery scheme endpoint initializing not possible because submitted data not complete.");
                 return false;
             }
             #endregion
@@ -461,7 +461,7 @@ namespace DRAVILIN.WebService
         private bool BuildErrorMessage(string message, string errorCode)
         {
             var startCode = string.IsNullOrEmpty(errorCode) ? "" : $"Error Code: {errorCode} ";
-            var logMessage = string.Format($"" + startCode + "" + message + "");
+            var logMessage = startCode + message;
             _auditTrail.CreateMessageLogs(logMessage);
             _response.Status.Code = errorCode;
             _response.Status.Description = logMessage;
@@ -480,7 +480,7 @@ namespace DRAVILIN.WebService
                 {
                     if (UpdateChemotherapy(data) == false)
                     {
-                        string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Chemotherapy Part update (Managed). Could not update motivation id {_newAuthDTO.MotivationId}, chemoPart ID {_newAuthDTO.ChemoPartId}! Critical Failure. Data written to B2B audit log.");
+                        string message = $"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Chemotherapy Part update (Managed). Could not update motivation id {_newAuthDTO.MotivationId}, chemoPart ID {_newAuthDTO.ChemoPartId}! Critical Failure. Data written to B2B audit log.";
                         //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                         _auditTrail.CreateMessageLogs(message + inboundJson);
                         var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
@@ -490,7 +490,7 @@ namespace DRAVILIN.WebService
                 }
                 catch (Exception ex)
                 {
-                    string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Chemotherapy Part update. Could not update motivation id {_newAuthDTO.MotivationId}, chemoPart ID {_newAuthDTO.ChemoPartId}! Critical Failure. Data written to B2B audit log.");
+                    string message = $"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Chemotherapy Part update. Could not update motivation id {_newAuthDTO.MotivationId}, chemoPart ID {_newAuthDTO.ChemoPartId}! Critical Failure. Data written to B2B audit log.";
                     message = $"{ message}{inboundJson} Exception: {ex.ToString()}";
 
                     //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
@@ -506,7 +506,7 @@ namespace DRAVILIN.WebService
                 {
                     if (UpdateRadiotherapy(data) == false)
                     {
-                        string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Radiotherapy update. Could not update radiotherapy motivation id {_newAuthDTO.MotivationId}! Critical Failure. Data written to event log.");
+                        string message = $"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Radiotherapy update. Could not update radiotherapy motivation id {_newAuthDTO.MotivationId}! Critical Failure. Data written to event log.";
                         //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                         _auditTrail.CreateMessageLogs(message);
                         var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
@@ -516,8 +516,8 @@ namespace DRAVILIN.WebService
                 }
                 catch (Exception ex)
                 {
-                    string message = string.Format($"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Radiotherapy update. Could not update radiotherapy motivation id {_newAuthDTO.MotivationId}! Critical Failure. Data written to B2B audit log.");
-                    message = string.Format($"{message} Exception: {ex.ToString()}");
+                    string message = $"NAI Discovery Scheme Endpoint RequestAuthorization. ProcessDataToSystem. Radiotherapy update. Could not update radiotherapy motivation id {_newAuthDTO.MotivationId}! Critical Failure. Data written to B2B audit log.";
+                    message = $"{message} Exception: {ex.ToString()}";
 
                     //We cannot directly roll back updates to the system if other external sytems updated data, but we can inform correct persons of the failure
                     _auditTrail.CreateMessageLogs(message);
@@ -549,19 +549,19 @@ namespace DRAVILIN.WebService
             _auditTrail.CreateMessageLogs("NAI Discovery Scheme - Sedding email to practice.");
 
             bool statusIsApproved = data.Status.StatusCode.Equals(0);
-            string outcome = string.Format($"approved");
-            if (!statusIsApproved) outcome = string.Format($"declined");
+            string outcome = "approved";
+            if (!statusIsApproved) outcome = "declined";
 
             //Add the external motivation number for this submission so the nominal practice and scheme members would know
             //which submission this reference is for
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Updating the authorization number."), true));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "Updating the authorization number.", true));
             _newAuthorizations.UpdateNewAuthorizationAuthorizationFromResponse(_messageDTO.NewAuthId, data.DhsReferenceNumber);
 
             //Add to internal system notification list
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Logging the status in the system message log for the submitter."), true));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "Logging the status in the system message log for the submitter.", true));
             var systemMesBO = new SystemMessgesBO(_debug);
             var systemMesDTO = systemMesBO.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
-            string systemMsg = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
+            string systemMsg = "Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".";
             systemMesDTO.Description = systemMsg;
             systemMesDTO.MessageRead = false;
             systemMesBO.UpdateSystemMessage(systemMesDTO);
@@ -575,12 +575,12 @@ namespace DRAVILIN.WebService
             _auditTrail.CreateMessageLogs("NAI Discovery Scheme - Sedding email to practice.");
 
             bool statusIsApproved = data.EventInformation.Status == DTO.NAI.enumerators.ParStatusEnum.Approved;
-            string outcome = string.Format($"approved");
-            if (!statusIsApproved) outcome = string.Format($"declined");
+            string outcome = "approved";
+            if (!statusIsApproved) outcome = "declined";
 
             var globalStuff = new Global.GlobalStuff();
-            string subject = string.Format($"B2B Scheme authorization responded with " + outcome + " status.");
-            string message = string.Format($"Response from B2B Authorization.<br/><br/>Your authorization for patient " + _motivation.PatientInitials + " " + _motivation.PatientSurname + ", passport/id " + _motivation.PatientID + ", submission with id " + _messageId.ToString() + " was returned with " + outcome + " status.<br/>Full details may be found in the Authorization System.<br/><br/>DRAVILIN online system");
+            string subject = "B2B Scheme authorization responded with " + outcome + " status.";
+            string message = "Response from B2B Authorization.<br/><br/>Your authorization for patient " + _motivation.PatientInitials + " " + _motivation.PatientSurname + ", passport/id " + _motivation.PatientID + ", submission with id " + _messageId.ToString() + " was returned with " + outcome + " status.<br/>Full details may be found in the Authorization System.<br/><br/>DRAVILIN online system";
 
             if (_motivation.PracticeUsePracticeSMTP)
             {
@@ -595,19 +595,19 @@ namespace DRAVILIN.WebService
                                 subject, message, null, null);
             }
 
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Practice was notified via email of NAI " + outcome + " status."), true));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "Practice was notified via email of NAI " + outcome + " status.", true));
 
 
             //Add the external motivation number for this submission so the nominal practice and scheme members would know
             //which submission this reference is for
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Updating the authorization number."), true));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "Updating the authorization number.", true));
             _newAuthorizations.UpdateNewAuthorizationAuthorizationFromResponse(_messageDTO.NewAuthId, data.RoutingHeader.MedAidEventNo);
 
             //Add to internal system notification list
-            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, string.Format($"Logging the status in the system message log for the submitter."), true));
+            _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "Logging the status in the system message log for the submitter.", true));
             var systemMesBO = new SystemMessgesBO(_debug);
             var systemMesDTO = systemMesBO.GetSystemMessage(_messageDTO.CreateUser, 2, _newAuthDTO.MotivationId.ToString());
-            string systemMsg = string.Format($@"Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".");
+            string systemMsg = "Patient authorization with id/passport " + _motivation.PatientID + " is now complete. Status was " + outcome + ".";
             systemMesDTO.Description = systemMsg;
             systemMesDTO.MessageRead = false;
             systemMesBO.UpdateSystemMessage(systemMesDTO);
