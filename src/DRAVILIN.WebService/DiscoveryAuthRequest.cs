@@ -250,7 +250,7 @@ namespace DRAVILIN.WebService
             string authHeader = httpContext.Request.Headers["Authorization"];
             if (authHeader == null)
             {
-                _auditTrail.CreateMessageLogs($@"B2B inbound authorization header value is null or empty. We expected basic authentication for user [" + _discoveryServiceUsername + "]. Endpoint processing abandoned.");
+                _auditTrail.CreateMessageLogs("B2B inbound authorization header value is null or empty. We expected basic authentication for user [" + _discoveryServiceUsername + "]. Endpoint processing abandoned.");
             }
             else
             {
@@ -264,7 +264,7 @@ namespace DRAVILIN.WebService
                     }
                     else
                     {
-                        _auditTrail.CreateMessageLogs($@"B2B inbound authorization header value is [" + authHeader + "] but we expected basic authentication for user [" + _discoveryServiceUsername + "]. Endpoint processing abandoned.");
+                        _auditTrail.CreateMessageLogs("B2B inbound authorization header value is [" + authHeader + "] but we expected basic authentication for user [" + _discoveryServiceUsername + "]. Endpoint processing abandoned.");
                     }
                 }
             }
@@ -486,7 +486,7 @@ namespace DRAVILIN.WebService
                         var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
                         return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                     }
-                    _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, $"NAI chemotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
+                    _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "NAI chemotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
                 }
                 catch (Exception ex)
                 {
@@ -512,7 +512,7 @@ namespace DRAVILIN.WebService
                         var errorLogId = _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, message, true));
                         return BuildErrorMessage($"{_internalFailureMessage} {errorLogId}", "HDR010");
                     }
-                    _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, $"NAI radiotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
+                    _messageLogs.CreateMessageLogs(new DTO.MessageLogsDTO(_messageId, "NAI radiotherapy data was succesfully updated in the system. Continuing to finalize authorization details and correspondence.", true));
                 }
                 catch (Exception ex)
                 {
@@ -681,8 +681,8 @@ namespace DRAVILIN.WebService
                 }
             }
 
-            _auditTrail.CreateMessageLogs($@"No valid Message for - [" + valueFound + "] node found in xml. We cannot update message xml log.");
-            return BuildErrorMessage($@"PartnerRefereceNumber invalid, no match found. Id provided (" + valueFound + ")", "HDR010");
+            _auditTrail.CreateMessageLogs("No valid Message for - [" + valueFound + "] node found in xml. We cannot update message xml log.");
+            return BuildErrorMessage("PartnerRefereceNumber invalid, no match found. Id provided (" + valueFound + ")", "HDR010");
         }
 
         /// <summary>
@@ -731,8 +731,8 @@ namespace DRAVILIN.WebService
                 }
             }
 
-            _auditTrail.CreateMessageLogs($@"No valid [MessageId] node found in xml. We cannot update message xml log.[" + parsedRequest + "]");
-            return BuildErrorMessage($@"MessageId invalid, no match found. Id provided (" + valueFound + ")", "HDR010");
+            _auditTrail.CreateMessageLogs("No valid [MessageId] node found in xml. We cannot update message xml log.[" + parsedRequest + "]");
+            return BuildErrorMessage("MessageId invalid, no match found. Id provided (" + valueFound + ")", "HDR010");
         }
 
         /// <summary>
